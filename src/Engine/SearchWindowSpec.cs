@@ -1,0 +1,18 @@
+using Microsoft.Playwright;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
+using System.Net.Http;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Threading;
+
+namespace PhoenixUltra3.Windows.Engine
+{
+    /// <summary>
+    /// Dates and times are kept as strings; SpansNextDay stays false unless a caller sets it.
+    /// </summary>
+    public sealed record SearchWindowSpec(int Slot, string CountryCode, string Date, string Start, string End,
+        bool AnyHour, double MinHours, string CityId, HashSet<string> ZoneIds, Dictionary<string, string> ZoneNamesById,
+        string TimeZone, bool SpansNextDay = false);
+}
