@@ -40,3 +40,6 @@ public sealed record TelegramSettings(
     [property: JsonPropertyName("active")] bool Active,
     [property: JsonPropertyName("telegram_id")] string TelegramId,
     [property: JsonPropertyName("bot_url")] string BotUrl);
+
+public sealed record RiderRuntime(
+    [property: JsonPropertyName("headers")] Dictionary<string, string> Headers);

@@ -1,4 +1,3 @@
-using Microsoft.Playwright;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;

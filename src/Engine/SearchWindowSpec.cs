@@ -1,11 +1,9 @@
-using Microsoft.Playwright;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Net.Http;
 using System.Text.Json;
 using System.Windows;
-using System.Windows.Threading;
 
 namespace PhoenixUltra3.Windows.Engine
 {

@@ -1,0 +1,3 @@
+namespace PhoenixUltra3.Windows.Services;
+
+public sealed record RiderCredentials(string Email, string Password);
