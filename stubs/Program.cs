@@ -1,4 +1,4 @@
 // Starts the stand-ins on one port: dotnet run --project stubs --urls http://localhost:5080
 using PhoenixUltra3.Stubs;
 
-StubHost.Build(args, new ServiceStub()).Run();
+StubHost.Build(args, new ServiceStub(), new RiderStub()).Run();
