@@ -1,6 +1,6 @@
-// Stand-in for the delivery rider platform (stubs/), under rider/{country}/: riders and cities with
-// their starting points, in memory, filled by the tests' own calls. A request without the runtime's
-// headers is answered 400.
+// Stand-in for the delivery rider platform (stubs/), under rider/{country}/: riders, cities with
+// their starting points, shifts and swaps, in memory, filled by the tests' own calls. A request
+// without the runtime's headers is answered 400.
 using System.Collections.Concurrent;
 using System.Text.Json.Serialization;
 
@@ -27,6 +27,34 @@ public sealed class RiderStub
         lock (platform) platform.Riders[email] = new Rider(email, password, cityId);
     }
 
+    public void AddShift(string country, string cityId, string id, string startAt, string endAt, string startingPointId)
+    {
+        var platform = In(country);
+        lock (platform) platform.Shifts.Add(new Shift(id, cityId, startAt, endAt, startingPointId));
+    }
+
+    /// <summary>
+    /// Another rider offers the shift; status "pending" lets it be accepted.
+    /// </summary>
+    public void AddSwap(string country, string cityId, string shiftId, string status, string startAt, string endAt, string startingPointId)
+    {
+        var platform = In(country);
+        lock (platform)
+        {
+            platform.Shifts.Add(new Shift(shiftId, cityId, startAt, endAt, startingPointId) { Rider = "compañero" });
+            platform.Swaps[shiftId] = status;
+        }
+    }
+
+    /// <summary>
+    /// The next reads of shifts or swaps answer 429 with Retry-After.
+    /// </summary>
+    public void LimitReads(string country, int reads, int retryAfterSeconds)
+    {
+        var platform = In(country);
+        lock (platform) (platform.LimitedReads, platform.RetryAfterSeconds) = (reads, retryAfterSeconds);
+    }
+
     public void Map(WebApplication app)
     {
         var country = app.MapGroup("rider/{country}").AddEndpointFilter(async (context, next) =>
@@ -51,8 +79,9 @@ public sealed class RiderStub
             var platform = In((string)context.HttpContext.Request.RouteValues["country"]!);
             var header = context.HttpContext.Request.Headers.Authorization.ToString();
             lock (platform)
-                if (!header.StartsWith("Bearer ") || !platform.Sessions.ContainsKey(header["Bearer ".Length..]))
+                if (!header.StartsWith("Bearer ") || !platform.Sessions.TryGetValue(header["Bearer ".Length..], out var rider))
                     return Message(401, "Sesión vencida.");
+                else context.HttpContext.Items[nameof(Rider)] = rider;
             return await next(context);
         });
         signedIn.MapGet("cities/{cityId}/starting_points", (string country, string cityId) =>
@@ -66,7 +95,75 @@ public sealed class RiderStub
                     })
                     : Message(404, "Ciudad desconocida.");
         });
+        signedIn.MapGet("shifts/available", (string country, string date, HttpContext context) =>
+            Read(country, context, (platform, rider) => new
+            {
+                content = platform.Shifts.Where(shift => shift.Rider is null && shift.CityId == rider.CityId && shift.StartAt.StartsWith(date))
+                    .Select(shift => View(platform, shift))
+            }));
+        signedIn.MapGet("swaps", (string country, string date, HttpContext context) =>
+            Read(country, context, (platform, rider) => new
+            {
+                swaps = platform.Shifts.Where(shift => platform.Swaps.ContainsKey(shift.Id) && shift.CityId == rider.CityId && shift.StartAt.StartsWith(date))
+                    .Select(shift => new
+                    {
+                        shift_id = shift.Id, status = platform.Swaps[shift.Id],
+                        shift = new { start_at = shift.StartAt, end_at = shift.EndAt, starting_point_id = shift.StartingPointId }
+                    })
+            }));
+        signedIn.MapGet("shifts/assigned", (string country, string date, HttpContext context) =>
+            Read(country, context, (platform, rider) => new
+            {
+                shifts = platform.Shifts.Where(shift => shift.Rider == rider.Email && shift.StartAt.StartsWith(date)).Select(shift => View(platform, shift))
+            }));
+        signedIn.MapPost("shifts/{id}/assign", (string country, string id, HttpContext context) =>
+        {
+            var platform = In(country);
+            lock (platform)
+            {
+                var shift = platform.Shifts.FirstOrDefault(item => item.Id == id && !platform.Swaps.ContainsKey(item.Id));
+                if (shift is null) return Message(404, "Turno desconocido.");
+                if (shift.Rider is not null) return Message(409, "El turno ya fue tomado.");
+                shift.Rider = Caller(context).Email;
+                return Results.Json(View(platform, shift));
+            }
+        });
+        signedIn.MapPost("swaps/{shiftId}/accept", (string country, string shiftId, HttpContext context) =>
+        {
+            var platform = In(country);
+            lock (platform)
+            {
+                if (!platform.Swaps.TryGetValue(shiftId, out var status)) return Message(404, "Intercambio desconocido.");
+                if (status != "pending") return Message(409, "El intercambio ya no está pendiente.");
+                platform.Swaps[shiftId] = "accepted";
+                platform.Shifts.First(shift => shift.Id == shiftId).Rider = Caller(context).Email;
+                return Results.Json(new { shift_id = shiftId, status = "accepted" });
+            }
+        });
     }
+
+    private IResult Read(string country, HttpContext context, Func<Platform, Rider, object> answer)
+    {
+        var platform = In(country);
+        lock (platform)
+        {
+            if (platform.LimitedReads > 0)
+            {
+                platform.LimitedReads--;
+                context.Response.Headers.RetryAfter = platform.RetryAfterSeconds.ToString();
+                return Message(429, "Demasiadas consultas.");
+            }
+            return Results.Json(answer(platform, Caller(context)));
+        }
+    }
+
+    private static object View(Platform platform, Shift shift) => new
+    {
+        id = shift.Id, start_at = shift.StartAt, end_at = shift.EndAt, starting_point_id = shift.StartingPointId,
+        starting_point_name = platform.Cities[shift.CityId].StartingPoints.FirstOrDefault(point => point.Id == shift.StartingPointId).Name ?? ""
+    };
+
+    private static Rider Caller(HttpContext context) => (Rider)context.Items[nameof(Rider)]!;
 
     private Platform In(string country) => _countries.GetOrAdd(country, _ => new Platform());
 
@@ -77,6 +174,15 @@ public sealed class RiderStub
         public Dictionary<string, Rider> Riders { get; } = new(StringComparer.OrdinalIgnoreCase);
         public Dictionary<string, City> Cities { get; } = [];
         public Dictionary<string, Rider> Sessions { get; } = [];
+        public List<Shift> Shifts { get; } = [];
+        public Dictionary<string, string> Swaps { get; } = [];
+        public int LimitedReads { get; set; }
+        public int RetryAfterSeconds { get; set; }
+    }
+
+    private sealed record Shift(string Id, string CityId, string StartAt, string EndAt, string StartingPointId)
+    {
+        public string? Rider { get; set; }
     }
 
     private sealed record Rider(string Email, string Password, string CityId);

@@ -135,9 +135,10 @@ public static class ShiftSearch
             new[] { "status" }, new[] { "state" }, new[] { "swap_status" }, new[] { "swapStatus" },
             new[] { "request_status" }, new[] { "requestStatus" }, new[] { "swap", "status" },
             new[] { "swap", "state" }, new[] { "shift", "status" }, new[] { "shift", "state" }).ToLowerInvariant();
-        // A blank status counts as open, and any status containing "pending" is never treated as
-        // closed.
-        return !string.IsNullOrWhiteSpace(status) && !status.Contains("pending")
+        // A blank status counts as open, and a status containing "pending" is closed only when it
+        // says "not pending" or "not_pending".
+        return !string.IsNullOrWhiteSpace(status)
+            && !(status.Contains("pending") && !status.Contains("not pending") && !status.Contains("not_pending"))
             && new[] { "accepted", "assigned", "cancel", "rejected", "expired", "closed", "completed", "finished", "not pending", "not_pending" }.Any(status.Contains);
     }
     /// <summary>
