@@ -78,10 +78,11 @@ public sealed class RiderStub
         {
             var platform = In((string)context.HttpContext.Request.RouteValues["country"]!);
             var header = context.HttpContext.Request.Headers.Authorization.ToString();
+            Rider? rider = null;
             lock (platform)
-                if (!header.StartsWith("Bearer ") || !platform.Sessions.TryGetValue(header["Bearer ".Length..], out var rider))
-                    return Message(401, "Sesión vencida.");
-                else context.HttpContext.Items[nameof(Rider)] = rider;
+                if (header.StartsWith("Bearer ")) platform.Sessions.TryGetValue(header["Bearer ".Length..], out rider);
+            if (rider is null) return Message(401, "Sesión vencida.");
+            context.HttpContext.Items[nameof(Rider)] = rider;
             return await next(context);
         });
         signedIn.MapGet("cities/{cityId}/starting_points", (string country, string cityId) =>
