@@ -180,9 +180,16 @@ public partial class MainWindow : Window
         var editor = new WindowEditor(slot, _session.Email, InstallationId(), _api, _credentialStore, configuration?.Payload) { Owner = this };
         if (editor.ShowDialog() == true)
         {
-            var updated = await _api.ConfigurationsAsync();
-            PopulateWindows(updated, _session.AllowedWindows);
-            AddActivity($"Ventana {slot}: configuración guardada.");
+            try
+            {
+                var updated = await _api.ConfigurationsAsync();
+                PopulateWindows(updated, _session.AllowedWindows);
+                AddActivity($"Ventana {slot}: configuración guardada.");
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(CleanMessage(ex.Message), "No se pudo actualizar", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
     }
 
