@@ -206,11 +206,11 @@ public partial class WindowEditor : Window
     }
     private static void Warn(string message) => MessageBox.Show(message, "Phoenix Ultra 3", MessageBoxButton.OK, MessageBoxImage.Information);
     /// <summary>
-    /// A value missing from the list leaves the current selection, e.g. a stored "10:10" keeps the
-    /// default.
+    /// A value missing from the list leaves the current selection, unless the box is editable: a
+    /// stored "10:10" is then shown as typed text.
     /// </summary>
     private static void Select(ComboBox box, string value)
-    { if (box.Items.Contains(value)) box.SelectedItem = value; }
+    { if (box.Items.Contains(value)) box.SelectedItem = value; else if (box.IsEditable) box.Text = value; }
     private static string Text(JsonElement root, string property, string fallback = "") => root.TryGetProperty(property, out var node) ? node.ToString() : fallback;
     /// <summary>
     /// Non-boolean values fall back.
