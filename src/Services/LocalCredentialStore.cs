@@ -63,8 +63,10 @@ public sealed class LocalCredentialStore
             return JsonSerializer.Deserialize<Dictionary<string, RiderCredentials>>(payload)
                 ?? new Dictionary<string, RiderCredentials>(StringComparer.OrdinalIgnoreCase);
         }
-        catch
+        catch (Exception error) when (error is CryptographicException or JsonException)
         {
+            // Only a file that cannot be decrypted or parsed reads as empty; a read error reaches
+            // Save, which then keeps the file instead of overwriting the other logins.
             return new Dictionary<string, RiderCredentials>(StringComparer.OrdinalIgnoreCase);
         }
     }
