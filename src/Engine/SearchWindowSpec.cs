@@ -1,9 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
-using System.Net.Http;
-using System.Text.Json;
-using System.Windows;
 
 namespace PhoenixUltra3.Windows.Engine
 {
